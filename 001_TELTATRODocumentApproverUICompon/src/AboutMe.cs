@@ -1,0 +1,2 @@
+namespace TELTATRO.DocumentApprover.UI.Components;
+internal class AboutMe{}	

@@ -1,0 +1,7 @@
+namespace TELTATRO.DocumentApprover.UI.Components.Model
+{
+    public sealed class ApprovalRequestBeforeSendArgs
+    {
+        public bool Cancel { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TELTATRO.DocumentApprover.UI.Components.Model
+{
+    public sealed class RequestApprovalCustomer
+    {
+        public required string ID { get; init; }
+        public required string FriendlyID { get; init; }
+        public required string Email { get; init; }
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * Declares an empty internal class with no members or behavior.
+ */
+namespace TELTATRO.DocumentApprover.Infrastructure
+{
+    internal class AboutMe
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+using TELTATRO.CQRS.Core.Base;
+
+namespace TELTATRO.DocumentApprover.Core.Domain.Events;
+
+public sealed class ApprovalRequestArchived : DomainEvent
+{
+}

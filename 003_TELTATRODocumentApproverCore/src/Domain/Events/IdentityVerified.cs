@@ -1,0 +1,8 @@
+using TELTATRO.CQRS.Core.Base;
+
+namespace TELTATRO.DocumentApprover.Core.Domain.Events;
+
+public class IdentityVerified : DomainEvent
+{
+    public string? DeviceID { get; set; }
+}

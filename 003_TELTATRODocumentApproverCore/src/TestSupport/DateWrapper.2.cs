@@ -1,0 +1,9 @@
+using System;
+
+namespace TELTATRO.DocumentApprover.Core.TestSupport
+{
+    internal sealed class DateWrapper : IDate
+    {
+        public DateTime UtcNow => DateTime.UtcNow;
+    }
+}

@@ -1,0 +1,6 @@
+namespace TELTATRO.DocumentApprover.Core.TestSupport;
+
+internal interface IDate
+{
+    DateTime UtcNow { get; }
+}

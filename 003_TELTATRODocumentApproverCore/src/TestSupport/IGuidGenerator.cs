@@ -1,0 +1,7 @@
+namespace TELTATRO.DocumentApprover.Core.TestSupport;
+
+internal interface IGuidGenerator
+{
+    Guid NewGuid();
+    Guid NewGuid(string name);
+}
