@@ -6,5 +6,5 @@ namespace TELTATRO.DocumentApprover.Core.Repositories;
 
 public interface IDocumentReferenceRepository
 {
-    Task<DocumentReference?> GetDocument(string tenantCode, Guid documentReferenceID, CancellationToken cancellationToken);
+    Task<DocumentReference?> GetDocument(string tenantCode, Guid documentReferenceID, CancellationToken cancellationToken = default);
 }

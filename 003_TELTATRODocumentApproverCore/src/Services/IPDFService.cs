@@ -2,5 +2,5 @@ namespace TELTATRO.DocumentApprover.Core.Services;
 
 public interface IPDFService
 {
-    byte[] AddPDFFooter(byte[] pdfData, string text, Func<(float, float, float),(float, float)>? getTextPositionWithinFooterBounds);
+    byte[] AddPDFFooter(byte[] pdfData, string text, Func<(float LeftMargin, float BottomMargin, float TemplateFontSize), (float X, float Y)>? getTextPositionWithinFooterBounds);
 }

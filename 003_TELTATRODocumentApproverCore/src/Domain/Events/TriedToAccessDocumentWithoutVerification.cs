@@ -5,4 +5,5 @@ namespace TELTATRO.DocumentApprover.Core.Domain.Events;
 public sealed class TriedToAccessDocumentWithoutVerification : DomainEvent
 {
     public string? DeviceID { get; set; }
+    public bool VerificationCodeLimitReached { get; set; }
 }

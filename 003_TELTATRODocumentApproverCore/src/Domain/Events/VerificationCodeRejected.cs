@@ -5,4 +5,5 @@ namespace TELTATRO.DocumentApprover.Core.Domain.Events;
 public sealed class VerificationCodeRejected : DomainEvent
 {
     public string? DeviceID { get; set; }
+    public bool NewCodeRequired { get; set; }
 }

@@ -8,4 +8,5 @@ public class VerificationCodeSent : DomainEvent
     public DateTime VerificationCodeExpirationDate { get; set; }
     public string? DeviceID { get; set; }
     public string? SenderResponseMessage { get; set; }
+    public string? CustomerEmail { get; set; }
 }

@@ -27,7 +27,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using static Model.DocumentReferenceParts;
+using Model.DocumentReferenceParts;
 using TestSupport;
 using Services;
 
@@ -561,7 +561,7 @@ public class DocumentReference
                                            recipientsCSV,
                                            attachments: attachments,
                                            fromName: fromName,
-                                           fromAddress: fromAddress);
+                                           fromEmailAddress: fromAddress);
     }
 
     /// <summary>
@@ -932,11 +932,11 @@ public class DocumentReference
                                    ? DefaultDocumentTimestampGeneratorFunc(approverName, approverEmail, localApprovalZonedTime)
                                    : customDocumentTimestampGeneratorFunc((approverName, approverEmail, localApprovalZonedTime));
 
-            // The position callback returns the page width and 0 for every page the PDF service
-            // passes in.
+            // The position callback returns the footer's left margin and 0 for every page the PDF
+            // service passes in, so the stamp starts inside the page.
             return pdfService.AddPDFFooter(unprocessedDocumentBytes,
                                               docTimestamp,
-                                              pdfInfo => (pdfInfo.pdfPageWidth, 0));
+                                              pdfInfo => (pdfInfo.LeftMargin, 0));
         }
 
         return unprocessedDocumentBytes;

@@ -20,4 +20,9 @@ public enum ApprovalAuthenticationMethod
     /// The approval was recorded by staff with reference to an existing approval.
     /// </summary>
     StaffByReference = 2,
+
+    /// <summary>
+    /// The approval was recorded by staff on behalf of the customer.
+    /// </summary>
+    StaffOnBehalf = 3,
 }

@@ -1,9 +1,0 @@
-using System;
-
-namespace TELTATRO.DocumentApprover.Core.TestSupport
-{
-    internal sealed class DateWrapper : IDate
-    {
-        public DateTime UtcNow => DateTime.UtcNow;
-    }
-}
