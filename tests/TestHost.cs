@@ -43,10 +43,10 @@ public sealed class TestHost
 		Dispatcher.ScanAssemblyForEventHandlers(TELTATRO.DocumentApprover.Core.AboutMe.Assembly, Provider);
 	}
 
-	public async Task<Guid> SendRequest(string customerEmail, Guid? id = null)
+	public async Task<Guid> SendRequest(string customerEmail, Guid? id = null, byte[]? document = null)
 	{
 		var docID = id ?? Guid.NewGuid();
-		var uri = await Files.StoreFile(docID, "doc.pdf", new byte[] { 1, 2, 3 });
+		var uri = await Files.StoreFile(docID, "doc.pdf", document ?? new byte[] { 1, 2, 3 });
 		await Dispatcher.SendCommand(new SendApprovalRequest(Email, PubSub, Tenant, "Please approve", "<a>link</a>", customerEmail,
 			"application/pdf", "REC-1", "staff", DateTimeZone.Utc, "C1", "CF1")
 		{
@@ -74,6 +74,17 @@ public sealed class TestHost
 
 	public async Task<string?> LastCode(Guid docID)
 		=> (await Events(docID)).OfType<TELTATRO.DocumentApprover.Core.Domain.Events.VerificationCodeSent>().Last().VerificationCode;
+
+	public static byte[] MakePdf(int pages)
+	{
+		var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+		var font = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+		for (var i = 1; i <= pages; i++)
+		{
+			builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4).AddText("Page " + i, 12, new UglyToad.PdfPig.Core.PdfPoint(100, 700), font);
+		}
+		return builder.Build();
+	}
 
 	public Task<DocumentReference> Document(Guid docID) => AggregateFactory.GetHydratedAggregate<DocumentReference>(docID, Tenant, EventStore, Provider);
 }
