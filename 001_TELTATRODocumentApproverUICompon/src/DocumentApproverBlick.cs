@@ -6,7 +6,6 @@
  * widget.
  */
 using TELTATRO.Blicks.Contracts;
-using TELTATRO.DocumentApprover.Infrastructure.Extensions;
 using TELTATRO.DocumentApprover.UI.Components.Configuration;
 using TELTATRO.DocumentApprover.UI.Components.Extensions;
 using Microsoft.Extensions.DependencyInjection;

@@ -23,8 +23,11 @@ using Blazored.SessionStorage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Syncfusion.Blazor.Popups;
+using SecretApprovalRequestPageLinkBuilder = TELTATRO.DocumentApprover.Infrastructure.SecretApprovalRequestPageLinkBuilder;
 
 namespace TELTATRO.DocumentApprover.UI.Components.StartupExtensions;
+
+using PubSub = TELTATRO.DocumentApprover.Infrastructure.PubSub;
 
 public static class ComponentDependenciesSetup
 {
