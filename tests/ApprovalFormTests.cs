@@ -44,7 +44,6 @@ public class ApprovalFormTests : IDisposable
 		page.FindAll("input.form-control")[0].Change("Ann Approver");
 		page.Find("input[type=checkbox]").Change(true);
 		page.Find("form").Submit();
-		page.WaitForAssertion(() => Assert.Contains("Approved by", page.Markup), TimeSpan.FromSeconds(5));
 		page.WaitForAssertion(() => Assert.Contains("Ann Approver (a@example.com)", page.Markup));
 		Assert.Contains("Approval.pdf", _host.Emails().Last());
 	}

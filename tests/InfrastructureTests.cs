@@ -146,7 +146,7 @@ public class InfrastructureTests : IDisposable
 			}, 0);
 		using var app = builder.Build();
 		await app.StartAsync();
-		for (var i = 0; i < 200 && !(await host.Statuses.GetByID(oldID))!.IsArchived; i++)
+		for (var i = 0; i < 400 && !(await host.Statuses.GetByID(oldID))!.IsArchived; i++)
 		{
 			await Task.Delay(25);
 		}

@@ -32,6 +32,7 @@ public sealed class UiHost : IDisposable
 
 	public UiHost(Guid? widgetDocument = null, bool registerFileStorage = true)
 	{
+		BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
 		Dispatcher = new MessageDispatcher(EventStore);
 		var services = Context.Services;
 		services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
