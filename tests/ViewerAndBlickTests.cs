@@ -30,6 +30,20 @@ public class ViewerAndBlickTests
 	}
 
 	[Fact]
+	public void DocumentViewer_DocumentThatCannotBeLoaded_ShowsTheErrorAndRaisesOnError()
+	{
+		using var host = new UiHost();
+		host.Context.Services.AddSingleton<TELTATRO.DocumentApprover.Core.Repositories.IDocumentReferenceRepository>(new NoDocuments());
+		Exception? raised = null;
+
+		var viewer = host.Context.Render<DocumentViewer>(p => p.Add(q => q.TenantCode, TestHost.Tenant).Add(q => q.DocumentReferenceID, Guid.NewGuid()).Add(q => q.OnError, e => raised = e));
+
+		viewer.WaitForAssertion(() => Assert.Contains("Error: failed to load document", viewer.Markup));
+		Assert.DoesNotContain("Loading...", viewer.Markup);
+		Assert.NotNull(raised);
+	}
+
+	[Fact]
 	public async Task ApprovedDocumentViewer_ShowsTheApproverAboveTheDocument()
 	{
 		using var host = new UiHost();
@@ -109,5 +123,11 @@ public class ViewerAndBlickTests
 		Assert.Contains("IServiceBusPublisherFactory", full.Message);
 		var minimal = Assert.ThrowsAny<Exception>(() => new ServiceCollection().AddDocumentApproverMinimalComponents(null!));
 		Assert.Contains("IServiceBusPublisherFactory", minimal.Message);
+	}
+
+	private sealed class NoDocuments : TELTATRO.DocumentApprover.Core.Repositories.IDocumentReferenceRepository
+	{
+		public Task<TELTATRO.DocumentApprover.Core.Domain.Model.DocumentReference?> GetDocument(string tenantCode, Guid documentReferenceID, CancellationToken cancellationToken = default)
+			=> Task.FromResult<TELTATRO.DocumentApprover.Core.Domain.Model.DocumentReference?>(null);
 	}
 }

@@ -325,7 +325,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
                                 // The redirect uses forceLoad, so the whole page reloads and a new
                                 // component instance repeats this check against the corrected
                                 // link.
-                                RedirectToCurrentDocumentRevision(docReference, hashedCustomerEmail);
+                                await RedirectToCurrentDocumentRevision(docReference, hashedCustomerEmail);
                             }
                             else
                             {
@@ -383,11 +383,16 @@ namespace TELTATRO.DocumentApprover.UI.Components
             }, TenantCode?.Trim());
         }
 
-        private void RedirectToCurrentDocumentRevision(DocumentReference docReference, string hashedCustomerEmail)
+        private async Task RedirectToCurrentDocumentRevision(DocumentReference docReference, string hashedCustomerEmail)
         {
             // The link builder needs the customer's plain email, so the customer record is looked
             // up from the hash before the link is rebuilt.
             var customer = docReference.GetCustomerByHashedCustomerEmail(HashService, hashedCustomerEmail);
+            if (customer == null)
+            {
+                await IncorrectRequestApprovalLink.InvokeAsync();
+                return;
+            }
 
             var linkToCurrentDocRevision = SecretApprovalRequestPageLinkBuilder.BuildCompleteSecretLink(_documentReferenceID, docReference.CurrentDocumentRevisionID.Value,
                 customer.CustomerEmail, ApprovalRequestPageURL);

@@ -64,20 +64,28 @@ public partial class DocumentViewer : ComponentBase
     {
         if (firstRender)
         {
-            var result = await GetCurrentDocumentReference();
-            _documentReferenceToDisplay = result;
-
-            // build appropriate viewer based on document content type
-            switch (_documentReferenceToDisplay.DocumentContentType)
+            try
             {
-                case "application/pdf":
-                    await ViewPdf();
-                    break;
-                default:
-                    // Any other content type, including null, shows the "Unable to show the file"
-                    // text and never renders the viewer.
-                    _isUnsupportedFileType = true;
-                    break;
+                var result = await GetCurrentDocumentReference();
+                _documentReferenceToDisplay = result;
+
+                // build appropriate viewer based on document content type
+                switch (_documentReferenceToDisplay.DocumentContentType)
+                {
+                    case "application/pdf":
+                        await ViewPdf();
+                        break;
+                    default:
+                        // Any other content type, including null, shows the "Unable to show the file"
+                        // text and never renders the viewer.
+                        _isUnsupportedFileType = true;
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                _errorMessage = "Error: failed to load document";
+                await OnError.InvokeAsync(ex);
             }
 
             _isLoading = false;

@@ -25,7 +25,7 @@ namespace TELTATRO.DocumentApprover.UI.Components.Services;
 /// 5) The generated link shall include a query that contains a hash of the request's other parameters.
 /// The hashing process is simply concatenating all the other query parameters in an specific order that must not change.
 /// </remarks>
-internal sealed class SecretApprovalRequestPageLinkBuilder {
+internal sealed class SecretApprovalRequestPageLinkBuilder : ISecretApprovalRequestPageLinkBuilder {
 	private readonly IHashService _hashService;
 	private const string _requestHashParameterName = "hash";
 	private const string _hashedCustomerEmailParameterName = "ce";
@@ -34,13 +34,13 @@ internal sealed class SecretApprovalRequestPageLinkBuilder {
 	public SecretApprovalRequestPageLinkBuilder (IHashService hashService) {
 		_hashService = hashService;
 	}
-	public string BuildCompleteSecretLink (Guid documentReferenceID, Guid documentRevisionID, string customerEmail, string approvalRequestPageURL) {
+	public string BuildCompleteSecretLink (Guid documentReferenceID, Guid? documentRevisionID, string customerEmail, string approvalRequestPageURL) {
 		string hashedCustomerEmail = _hashService.GetStringHash(customerEmail);
 		string hashSequenceForLinkHashGeneration = GenerateSequenceForHash(documentReferenceID.ToString(), documentRevisionID.ToString(), hashedCustomerEmail);
 		string secureLinkHash = _hashService.GetStringHash(hashSequenceForLinkHashGeneration);
 		return QueryHelpers.AddQueryString(approvalRequestPageURL, new Dictionary<string, string?> { { _documentReferenceParameterName, documentReferenceID.ToString() }, { _documentRevisionParameterName, documentRevisionID.ToString() }, { _hashedCustomerEmailParameterName, hashedCustomerEmail }, { _requestHashParameterName, secureLinkHash } });
 	}
-	public bool TestIfLinkIsValid (string secretApprovalRequestPageLink, out Guid documentReferenceID, out Guid documentRevisionID, out string hashedCustomerEmail) {
+	public bool TestIfLinkIsValid (string secretApprovalRequestPageLink, out Guid? documentReferenceID, out Guid? documentRevisionID, out string hashedCustomerEmail) {
 		documentReferenceID = Guid.Empty;
 		documentRevisionID = Guid.Empty;
 		hashedCustomerEmail = null;
@@ -50,10 +50,12 @@ internal sealed class SecretApprovalRequestPageLinkBuilder {
 		List<string> secureHashSequenceParams = new List<string>();
 		Uri secretApprovalRequestPageURI = new Uri(secretApprovalRequestPageLink);
 		Dictionary<string, StringValues> queryParams = QueryHelpers.ParseQuery(secretApprovalRequestPageURI.Query);
-		Guid.TryParse(queryParams[_documentReferenceParameterName], out documentReferenceID);
+		Guid.TryParse(queryParams[_documentReferenceParameterName], out var parsedDocumentReferenceID);
+		documentReferenceID = parsedDocumentReferenceID;
 		hashedCustomerEmail = GetHashedCustomerEmailFromQuery(queryParams);
 		secureHashSequenceParams.Add(documentReferenceID.ToString());
-		if (queryParams.TryGetValue(_documentRevisionParameterName, out var documentRevisionIDRaw) && Guid.TryParse(documentRevisionIDRaw, out documentRevisionID)) {
+		if (queryParams.TryGetValue(_documentRevisionParameterName, out var documentRevisionIDRaw) && Guid.TryParse(documentRevisionIDRaw, out var parsedDocumentRevisionID)) {
+			documentRevisionID = parsedDocumentRevisionID;
 			secureHashSequenceParams.Add(documentRevisionID.ToString());
 		}
 		secureHashSequenceParams.Add(hashedCustomerEmail);
