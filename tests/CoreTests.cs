@@ -76,6 +76,7 @@ public class CoreTests
 		await _host.EnterCode(docID, Customer, "d1", await _host.LastCode(docID));
 
 		Assert.Equal(new[] { typeof(VerificationCodeAccepted), typeof(IdentityVerified), typeof(DocumentViewed) }, (await _host.Events(docID)).TakeLast(3).Select(q => q.GetType()));
+		await Assert.ThrowsAsync<SimpleFriendlyException>(() => _host.EnterCode(docID, "other@example.com", "d1", "wrong"));
 	}
 
 	[Fact]
@@ -136,12 +137,29 @@ public class CoreTests
 	{
 		var docID = await _host.SendRequest(Customer);
 		await Assert.ThrowsAsync<SimpleFriendlyException>(() => _host.Approve(docID, Customer, new Dictionary<string, object?> { ["approvedonbehalf"] = 1 }));
+		await Assert.ThrowsAsync<SimpleFriendlyException>(() => _host.Approve(docID, "other@example.com"));
 
 		await _host.Dispatcher.SendCommand(new ArchiveApprovalRequest { AggregateID = docID, CreatedBy = "archiver" }, TestHost.Tenant);
 		Assert.True((await _host.Statuses.GetByID(docID))!.IsArchived);
 		var count = (await _host.Events(docID)).Count;
 		await _host.Approve(docID, Customer);
 		Assert.Equal(count, (await _host.Events(docID)).Count);
+	}
+
+	[Fact]
+	public async Task ApproveDocument_OfARequestStoredInline_ServesTheStampedCopy()
+	{
+		var docID = Guid.NewGuid();
+		await _host.EventStore.AppendEvent(new ApprovalConfirmationEmailSent
+		{
+			ID = Guid.NewGuid(), AggregateID = docID, CustomerEmail = Customer, DocumentBase64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }),
+			DocumentContentType = "application/pdf", ApprovalTimeZoneId = "UTC"
+		}, TestHost.Tenant);
+
+		await _host.Approve(docID, Customer);
+
+		var bytes = await (await _host.Document(docID)).GetDocumentBytes(_host.Files);
+		Assert.Contains($"By Ann Approver ({Customer})", System.Text.Encoding.UTF8.GetString(bytes));
 	}
 
 	[Fact]

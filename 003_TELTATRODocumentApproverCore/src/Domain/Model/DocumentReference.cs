@@ -186,6 +186,12 @@ public class DocumentReference
         // The matched customer's e-mail becomes CreatedBy on every event yielded below.
         var recipient = GetCustomerByHashedCustomerEmail(c.HashService, c.HashedCustomerEmail);
 
+        if (recipient == null)
+        {
+            throw new SimpleFriendlyException("There was no CustomerEmail found for this request.",
+                                              "Please make sure SendApprovalRequest was used to start this request.");
+        }
+
         if (verificationCodeIsBad == null)
         {
             // NewCodeRequired reports whether this rejection locks the device: with four earlier
@@ -670,6 +676,7 @@ public class DocumentReference
         {
             DocumentContentType = e.DocumentForApproval!.ContentType;
             DocumentURL = e.DocumentForApproval.URL;
+            DocumentBase64 = null;
         }
         else
         {
@@ -844,6 +851,12 @@ public class DocumentReference
         {
             var customer = GetCustomerByHashedCustomerEmail(c.HashService, c.HashedCustomerEmail);
 
+            if (customer == null)
+            {
+                throw new SimpleFriendlyException("There was no CustomerEmail found for this request.",
+                                                  "Please make sure SendApprovalRequest was used to start this request.");
+            }
+
             // The timestamp names the customer's stored e-mail, not one supplied by the command.
             var approvedDocumentBytes = ApplyTimestampToCurrentDocument(c.PDFService,
                                                                              c.ApprovalRequestFileStorage,
@@ -854,7 +867,7 @@ public class DocumentReference
 
             // Stored under the aggregate ID; the returned URI becomes the approved document's URL
             // in the event.
-            var storeFileOutput = Task.Run(async () => await c.ApprovalRequestFileStorage.StoreFile(AggregateID, $"Approval{Date.UtcNow:yyyyMMddhhss}.pdf", approvedDocumentBytes)).Result;
+            var storeFileOutput = Task.Run(async () => await c.ApprovalRequestFileStorage.StoreFile(AggregateID, $"Approval{Date.UtcNow:yyyyMMddHHmmss}.pdf", approvedDocumentBytes)).Result;
 
             string sendResponse;
 
@@ -1179,6 +1192,7 @@ public class DocumentReference
         {
             DocumentURL = e.ApprovedDocument!.URL;
             DocumentContentType = e.ApprovedDocument!.ContentType;
+            DocumentBase64 = null;
         }
         else
         {
