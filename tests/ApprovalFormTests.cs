@@ -83,6 +83,8 @@ public class ApprovalFormTests : IDisposable
 		var (docID, link) = await _host.SendRequest("a@example.com");
 		var page = Open(link);
 		page.WaitForAssertion(() => Assert.Contains("Welcome!", page.Markup));
+		var stale = Open(link);
+		stale.WaitForAssertion(() => Assert.Contains("Welcome!", stale.Markup));
 
 		page.Find("a[href='#']").Click();
 		page.WaitForAssertion(() => Assert.Contains("display:block", page.Find(".e-dialog-container").GetAttribute("style")));
@@ -94,6 +96,9 @@ public class ApprovalFormTests : IDisposable
 		var forwarded = _host.Emails().Last();
 		Assert.Contains("bob@example.com", forwarded);
 		Assert.Contains("staff@example.com", forwarded);
+		_host.Get<NavigationManager>().NavigateTo(link);
+		stale.Find("a[href='#']").Click();
+		Assert.DoesNotContain("display:block", stale.Find(".e-dialog-container").GetAttribute("style"));
 
 		var (otherID, otherLink) = await _host.SendRequest("c@example.com");
 		for (var i = 0; i < 5; i++)

@@ -754,6 +754,11 @@ namespace TELTATRO.DocumentApprover.UI.Components
 
             var docRef = await GetCurrentDocumentReference();
             var customer = docRef.GetCustomerByHashedCustomerEmail(HashService, hashedCustomerEmail);
+            if (customer == null)
+            {
+                await IncorrectRequestApprovalLink.InvokeAsync();
+                return;
+            }
 
             await _sendApprovalRequestToAnotherUserDialog.ShowDialog(_documentReferenceID, customer.CustomerEmail, "The link for approval");
         }
