@@ -179,7 +179,7 @@ public class DocumentReference
         var isVerificationLocked = IsVerificationLocked(c.DeviceID);
 
         // It is a bad code when it's not there
-        var verificationCodeIsBad = isVerificationLocked
+        var matchingVerificationCode = isVerificationLocked
                                         ? null
                                         : VerificationCodes.FirstOrDefault(q => q.Code == c.VerificationCode && q.DeviceID == c.DeviceID);
 
@@ -192,7 +192,7 @@ public class DocumentReference
                                               "Please make sure SendApprovalRequest was used to start this request.");
         }
 
-        if (verificationCodeIsBad == null)
+        if (matchingVerificationCode == null)
         {
             // NewCodeRequired reports whether this rejection locks the device: with four earlier
             // rejections, 4 + 1 >= 5 is true, so the fifth wrong code already reports it, and
@@ -202,7 +202,7 @@ public class DocumentReference
                 ID = Guid.NewGuid(),
                 AggregateID = c.AggregateID,
                 Created = Date.UtcNow,
-                CreatedBy = recipient!.CustomerEmail,
+                CreatedBy = recipient.CustomerEmail,
                 DeviceID = c.DeviceID,
                 NewCodeRequired = isVerificationLocked ||
                                   RejectedVerificationCodeCount(c.DeviceID) + 1 >= MaxRejectedVerificationCodesPerDevice
@@ -211,7 +211,7 @@ public class DocumentReference
             yield return identityVerificationFailed;
             c.PubSub.Publish(identityVerificationFailed);
         }
-        else if (verificationCodeIsBad.ExpirationDate < Date.UtcNow)
+        else if (matchingVerificationCode.ExpirationDate < Date.UtcNow)
         {
             // An expired code does not raise the rejection count, which only
             // Apply(VerificationCodeRejected) increments here; the expired code stays stored until
@@ -221,7 +221,7 @@ public class DocumentReference
                 ID = Guid.NewGuid(),
                 AggregateID = c.AggregateID,
                 Created = Date.UtcNow,
-                CreatedBy = recipient!.CustomerEmail,
+                CreatedBy = recipient.CustomerEmail,
                 DeviceID = c.DeviceID
             };
 
@@ -237,7 +237,7 @@ public class DocumentReference
                 ID = Guid.NewGuid(),
                 AggregateID = c.AggregateID,
                 Created = Date.UtcNow,
-                CreatedBy = recipient!.CustomerEmail,
+                CreatedBy = recipient.CustomerEmail,
                 DeviceID = c.DeviceID,
                 DocumentRevisionID = CurrentDocumentRevisionID
             };
@@ -246,7 +246,7 @@ public class DocumentReference
                 ID = Guid.NewGuid(),
                 AggregateID = c.AggregateID,
                 Created = Date.UtcNow,
-                CreatedBy = recipient!.CustomerEmail,
+                CreatedBy = recipient.CustomerEmail,
                 DeviceID = c.DeviceID
             };
             var documentViewed = new DocumentViewed
@@ -254,7 +254,7 @@ public class DocumentReference
                 ID = Guid.NewGuid(),
                 AggregateID = c.AggregateID,
                 Created = Date.UtcNow,
-                CreatedBy = recipient!.CustomerEmail,
+                CreatedBy = recipient.CustomerEmail,
                 DeviceID = c.DeviceID
             };
 
@@ -530,7 +530,7 @@ public class DocumentReference
     /// </summary>
     public IEnumerable<DomainEvent> Handle(ArchiveApprovalRequest c)
     {
-        var adminLoginUsedEvent = new ApprovalRequestArchived
+        var approvalRequestArchived = new ApprovalRequestArchived
         {
             ID = Guid.NewGuid(),
             AggregateID = c.AggregateID,
@@ -538,7 +538,7 @@ public class DocumentReference
             CreatedBy = c.CreatedBy,
         };
 
-        yield return adminLoginUsedEvent;
+        yield return approvalRequestArchived;
 
     }
 
@@ -772,11 +772,11 @@ public class DocumentReference
         // once those events are applied.
         if (codeNeeded && !verificationCodeLimitReached)
         {
-            foreach (var se in SendVerificationCode(c.EmailSender, c.TenantCode, c.AggregateID, recipient, c.VerificationCodeOverride,
+            foreach (var verificationCodeSent in SendVerificationCode(c.EmailSender, c.TenantCode, c.AggregateID, recipient, c.VerificationCodeOverride,
                                                     c.WhatToDoWithVerificationCodeEmailBlurb, c.VerificationCodeEmailSubject, c.DeviceID))
             {
-                yield return se;
-                c.PubSub.Publish(se);
+                yield return verificationCodeSent;
+                c.PubSub.Publish(verificationCodeSent);
             }
         }
     }
@@ -861,7 +861,7 @@ public class DocumentReference
             var approvedDocumentBytes = ApplyTimestampToCurrentDocument(c.PDFService,
                                                                              c.ApprovalRequestFileStorage,
                                                                              c.ApproverName,
-                                                                             customer!.CustomerEmail,
+                                                                             customer.CustomerEmail,
                                                                              c.CustomDocumentTimestampGeneratorFunc);
             var docBase64WithTimestamp = Convert.ToBase64String(approvedDocumentBytes);
 
@@ -1005,8 +1005,7 @@ public class DocumentReference
     /// </summary>
     private string DefaultDocumentTimestampGeneratorFunc(string approverName, string approverEmail, ZonedDateTime localDate)
     {
-        var docTimestamp = $"Approved {localDate.ToString("MM'/'dd'/'uuuu HH':'mm", new CultureInfo("en-US"))} By {approverName} ({approverEmail})";
-        return docTimestamp;
+        return $"Approved {localDate.ToString("MM'/'dd'/'uuuu HH':'mm", new CultureInfo("en-US"))} By {approverName} ({approverEmail})";
     }
 
     /// <summary>

@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Html;
-
 namespace TELTATRO.DocumentApprover.Core.Domain.Model.DocumentReferenceParts;
 
 public sealed class Approver
