@@ -59,9 +59,9 @@ namespace TELTATRO.DocumentApprover.Infrastructure
             // tenant check above only rejects null or empty.
             if (string.IsNullOrWhiteSpace(recipientsCSV)) { throw new ArgumentNullException(nameof(recipientsCSV)); }
 
-            // A null attachments array yields a null attchs rather than an empty array, and that
-            // null is passed into the task parameters.
-            var attchs = attachments?.Select(q => new EmailTaskAttachment
+            // A null attachments array yields a null taskAttachments rather than an empty array,
+            // and that null is passed into the task parameters.
+            var taskAttachments = attachments?.Select(q => new EmailTaskAttachment
             {
                 Attachment = q.Attachment,
                 AttachmentContentType = q.AttachmentContentType,
@@ -89,15 +89,15 @@ namespace TELTATRO.DocumentApprover.Infrastructure
                 emailServerUsername,
                 emailServerPassword,
                 aesEncryptionSecretKey,
-                attchs)).Build();
+                taskAttachments)).Build();
 
             // send email saga
-            var emailSender = _serviceBusPublisherFactory.CreateMessagePublisher(KnownService.Communication);
+            var messagePublisher = _serviceBusPublisherFactory.CreateMessagePublisher(KnownService.Communication);
 
             // TypeNameHandling.All writes .NET type names into the serialized JSON, so the
             // receiving side can rebuild the concrete saga and task types instead of plain
             // objects.
-            var emailSend = await emailSender.EnqueueMessage(emailSaga, TypeNameHandling.All);
+            var emailSend = await messagePublisher.EnqueueMessage(emailSaga, TypeNameHandling.All);
 
             return emailSend.Message;
         }

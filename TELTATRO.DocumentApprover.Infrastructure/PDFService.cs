@@ -48,10 +48,6 @@ namespace TELTATRO.DocumentApprover.Infrastructure
                     var footerFont = new PdfStandardFont(PdfFontFamily.Helvetica, 12);
                     var footerBrush = new PdfSolidBrush(Syncfusion.Drawing.Color.Blue);
 
-                    //Create page number field
-                    var pageNumberField = new PdfPageNumberField(font: footerFont, brush: footerBrush);
-                    //Create page count field
-                    PdfPageCountField pageCountField = new PdfPageCountField(footerFont, footerBrush);
                     // The composite field is given the caller's text and sized to the whole footer
                     // rectangle.
                     PdfCompositeField compositeField = new PdfCompositeField(footerFont, footerBrush, text)
@@ -61,24 +57,24 @@ namespace TELTATRO.DocumentApprover.Infrastructure
                     };
 
                     //Draw the field in footer graphics of page
-                    var (leftMargin, bottomMargin, templateFontSize) = (margins.Left, margins.Bottom, (float)12);
+                    var (leftMargin, bottomMargin, templateFontSize) = (margins.Left, margins.Bottom, 12f);
                     // For example, a callback that returns (LeftMargin, BottomMargin -
                     // TemplateFontSize * 2) places the text two font heights above the bottom of
                     // the footer.
                     var (x, y) = getTextPositionWithinFooterBounds((leftMargin, bottomMargin, templateFontSize));
-                    var pageNumberFooterDraw = new PointF(x: x, y: y);
-                    compositeField.Draw(footerTemplate.Graphics, pageNumberFooterDraw);
+                    var textPosition = new PointF(x: x, y: y);
+                    compositeField.Draw(footerTemplate.Graphics, textPosition);
 
                     //Add the footer template at the bottom of the page
                     doc.Template.Bottom = footerTemplate;
 
                     // The stream is copied to an array before the using blocks dispose the stream
                     // and both documents, so the returned bytes stay valid.
-                    using (MemoryStream outputFileListStream = new MemoryStream())
+                    using (MemoryStream outputStream = new MemoryStream())
                     {
                         //Save and close the PDF Document
-                        doc.Save(outputFileListStream);
-                        return outputFileListStream.ToArray();
+                        doc.Save(outputStream);
+                        return outputStream.ToArray();
                     }
                 }
             }

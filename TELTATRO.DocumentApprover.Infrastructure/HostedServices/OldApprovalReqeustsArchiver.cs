@@ -146,9 +146,7 @@ namespace TELTATRO.DocumentApprover.Infrastructure.HostedServices
             var upperBoundDateTimeRange = DateTime.UtcNow.AddDays(-daysCountWhenApprovalConsideredAsOld);
 
             //Not archived
-            var result = await _repository.GetBy(new Tuple<string, object>(nameof(DocumentStatus.IsArchived), false), lowBoundDateTimeRange, upperBoundDateTimeRange, nameof(DocumentStatus.LatestEventDateTime));
-
-            return result;
+            return await _repository.GetBy(new Tuple<string, object>(nameof(DocumentStatus.IsArchived), false), lowBoundDateTimeRange, upperBoundDateTimeRange, nameof(DocumentStatus.LatestEventDateTime));
         }
     }
 }

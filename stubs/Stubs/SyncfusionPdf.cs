@@ -133,20 +133,6 @@ namespace Syncfusion.Pdf
 		public SizeF GetClientSize() => _clientSize;
 	}
 
-	public sealed class PdfPageNumberField
-	{
-		public PdfPageNumberField(PdfStandardFont font, PdfSolidBrush brush)
-		{
-		}
-	}
-
-	public sealed class PdfPageCountField
-	{
-		public PdfPageCountField(PdfStandardFont font, PdfSolidBrush brush)
-		{
-		}
-	}
-
 	public sealed class PdfCompositeField
 	{
 		private readonly PdfStandardFont _font;
