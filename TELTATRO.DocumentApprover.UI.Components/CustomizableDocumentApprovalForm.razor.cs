@@ -232,9 +232,6 @@ namespace TELTATRO.DocumentApprover.UI.Components
 
         [Inject]
         private IErrorLogger ErrorLogger { get; set; }
-        
-        [Inject]
-        private NavigationManager NavManager { get; set; }
 
         /// <summary>
         /// Guards SubscribeToEvents, so a second call cannot register every handler twice.
@@ -467,15 +464,15 @@ namespace TELTATRO.DocumentApprover.UI.Components
             var customer = doc.GetCustomerByHashedCustomerEmail(HashService, hashedCustomerEmail);
             var approver = doc.GetApproverByHashedCustomerEmail(HashService, hashedCustomerEmail);
 
-            var r = new TDocumentApprovalFormModel()
+            var model = new TDocumentApprovalFormModel()
             {
                 ApproverName = approver?.Name,
                 CustomerEmail = customer?.CustomerEmail
             };
 
-            r.ParsePropertiesFromAdditionalDocumentInfo(doc.AdditionalInfo);
+            model.ParsePropertiesFromAdditionalDocumentInfo(doc.AdditionalInfo);
 
-            return r;
+            return model;
         }
 
         private async Task HandleVerificationCodeSent(VerificationCodeSent e) =>
@@ -559,9 +556,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
                 await SessionStorage.SetItemAsync("DocApprovalSessionID", Guid.NewGuid().ToString());
             }
 
-            var r = await SessionStorage.GetItemAsync<string>("DocApprovalSessionID");
-            
-            return r;
+            return await SessionStorage.GetItemAsync<string>("DocApprovalSessionID");
         }
 
         public async Task HandleVerificationCodeRejected(VerificationCodeRejected e) =>
@@ -785,7 +780,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
                 // Navigates with forceLoad false and replace true. The current history entry is
                 // replaced without a page reload, so this component keeps the new recipient's name
                 // and email stored just below.
-                NavManager.NavigateTo(approvalRequestSentModel.ApprovalRequestURL, false, true);
+                NavigationManager.NavigateTo(approvalRequestSentModel.ApprovalRequestURL, false, true);
  
                 _emailOfNewApprovalRequest = approvalRequestSentModel.CustomerEmail;
                 _nameOfNewApprovalRequest = approvalRequestSentModel.CustomerName;

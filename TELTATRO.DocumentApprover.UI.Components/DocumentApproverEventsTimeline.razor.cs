@@ -25,7 +25,7 @@ public class DocumentApproverEventsTimeline : ComponentBase
 	/// <summary>
 	/// Passed as OnlyTheseEventTypes, so events of any other type are left out of the timeline.
 	/// </summary>
-	private readonly Type[] _interestedDocumentApproverEventTypes = new Type[7]
+	private readonly Type[] _interestedDocumentApproverEventTypes = new Type[]
 	{
 		typeof(ApprovalConfirmationEmailSent),
 		typeof(DocumentApproved),

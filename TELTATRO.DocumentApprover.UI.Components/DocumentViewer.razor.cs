@@ -66,8 +66,7 @@ public partial class DocumentViewer : ComponentBase
         {
             try
             {
-                var result = await GetCurrentDocumentReference();
-                _documentReferenceToDisplay = result;
+                _documentReferenceToDisplay = await GetCurrentDocumentReference();
 
                 // build appropriate viewer based on document content type
                 switch (_documentReferenceToDisplay.DocumentContentType)
@@ -99,14 +98,14 @@ public partial class DocumentViewer : ComponentBase
 
     private async Task<DocumentReference> GetCurrentDocumentReference(CancellationToken cancellation = default)
     {
-        var sendReference =  
+        var documentReference =  
             await DocumentReferenceRepository.GetDocument(
                 TenantCode, 
                 DocumentReferenceID,
                 cancellation);  
         
         // A null result from the repository becomes an exception instead of a null reference.
-        return sendReference ?? throw new Exception($"Unable to get document with reference ID {DocumentReferenceID}");
+        return documentReference ?? throw new Exception($"Unable to get document with reference ID {DocumentReferenceID}");
     }
 
     private async Task ViewPdf()
@@ -117,7 +116,7 @@ public partial class DocumentViewer : ComponentBase
             var base64String = Convert.ToBase64String(documentBytes);
             // The viewer binds DocumentPath, so replacing the default path with this data URI
             // makes it show the stored bytes; every three bytes become four base64 characters.
-            _filePath = $"data:application/pdf;base64," + base64String;
+            _filePath = "data:application/pdf;base64," + base64String;
         }
         catch (Exception ex)
         {
@@ -161,7 +160,7 @@ public partial class DocumentViewer : ComponentBase
             using var streamRef = new DotNetStreamReference(stream);
             // A blank ExternalSystemRecordFriendlyID yields "approval.pdf"; otherwise the ID plus
             // ".pdf" becomes the file name.
-            var fileName = System.String.IsNullOrWhiteSpace(_documentReferenceToDisplay.ExternalSystemRecordFriendlyID)
+            var fileName = string.IsNullOrWhiteSpace(_documentReferenceToDisplay.ExternalSystemRecordFriendlyID)
                 ? "approval"
                 : _documentReferenceToDisplay.ExternalSystemRecordFriendlyID;
 

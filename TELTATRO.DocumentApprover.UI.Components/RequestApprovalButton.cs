@@ -401,7 +401,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
 		/// </summary>
 		private async Task<bool> AskUserToConfirmRequestApprovalResend()
 		{
-			var result = await DialogService.ConfirmAsync("The customer has an outstanding approval already. Are you sure you want to resend the approval request again?", "Confirmation", new DialogOptions()
+			return await DialogService.ConfirmAsync("The customer has an outstanding approval already. Are you sure you want to resend the approval request again?", "Confirmation", new DialogOptions()
 			{
 				PrimaryButtonOptions = new DialogButtonOptions()
 				{
@@ -412,7 +412,6 @@ namespace TELTATRO.DocumentApprover.UI.Components
 					Content = "Cancel"
 				}
 			});
-			return result;
 		}
 
 		/// <summary>

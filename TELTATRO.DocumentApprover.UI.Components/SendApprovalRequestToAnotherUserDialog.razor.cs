@@ -94,7 +94,7 @@ public class SendApprovalRequestToAnotherUserDialog : ComponentBase
 		builder.AddComponentParameter(6, "ChildContent", (RenderFragment)(dialogBuilder =>
 		{
 			dialogBuilder.OpenComponent<Syncfusion.Blazor.Popups.DialogEvents>(7);
-			dialogBuilder.AddComponentParameter(8, "OnOpen", EventCallback.Factory.Create<Syncfusion.Blazor.Popups.BeforeOpenEventArgs>(this, onOpen));
+			dialogBuilder.AddComponentParameter(8, "OnOpen", EventCallback.Factory.Create<Syncfusion.Blazor.Popups.BeforeOpenEventArgs>(this, OnOpen));
 			dialogBuilder.CloseComponent();
 			dialogBuilder.AddMarkupContent(9, "\n    ");
 			dialogBuilder.OpenComponent<Syncfusion.Blazor.Popups.DialogTemplates>(10);
@@ -205,7 +205,7 @@ public class SendApprovalRequestToAnotherUserDialog : ComponentBase
 		}
 	}
 
-	private void onOpen(Syncfusion.Blazor.Popups.BeforeOpenEventArgs args)
+	private void OnOpen(Syncfusion.Blazor.Popups.BeforeOpenEventArgs args)
 	{
 		// Caps the dialog height each time it opens.
 		args.MaxHeight = "360px";

@@ -8,6 +8,7 @@ using TELTATRO.DocumentApprover.Core.Domain.Model.DocumentReferenceParts;
 using TELTATRO.DocumentApprover.Core.Repositories;
 using TELTATRO.CQRS.Core.EventStore;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using TELTATRO.Common.OtherExtensions;
 using Syncfusion.Blazor.Spinner;
 
@@ -26,7 +27,7 @@ public class _ApprovedBy : ComponentBase
 	/// Read only when the list has entries. Each approver becomes "Name (Email)" before ToCsv joins
 	/// them.
 	/// </summary>
-	private string AppvoedByText => _approvedBy.Select(q => $"{q.Name} ({q.Email})").ToCsv();
+	private string ApprovedByText => _approvedBy.Select(q => $"{q.Name} ({q.Email})").ToCsv();
 
 	[EditorRequired]
 	[Parameter] public Guid DocumentReferenceID { get; set; }
@@ -51,7 +52,7 @@ public class _ApprovedBy : ComponentBase
 		{
 			try
 			{
-				var documentReference = (await DocumentReferenceRepository.GetDocument(TenantCode, DocumentReferenceID));
+				var documentReference = await DocumentReferenceRepository.GetDocument(TenantCode, DocumentReferenceID);
 				_approvedBy = documentReference.ApprovedBy;
 			}
 			catch (Exception ex)
@@ -70,30 +71,30 @@ public class _ApprovedBy : ComponentBase
 		}
 	}
 
-	protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
-		__builder.OpenElement(0, "span");
+		builder.OpenElement(0, "span");
 		if (_isLoading)
 		{
-			__builder.OpenElement(1, "span");
-			__builder.AddAttribute(2, "style", "position: relative; width: 15px; padding-left: 25px");
-			__builder.OpenComponent<SfSpinner>(3);
-			__builder.AddComponentParameter(4, "Size", "15");
-			__builder.AddComponentParameter(5, "Visible", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-			__builder.CloseComponent();
-			__builder.CloseElement();
+			builder.OpenElement(1, "span");
+			builder.AddAttribute(2, "style", "position: relative; width: 15px; padding-left: 25px");
+			builder.OpenComponent<SfSpinner>(3);
+			builder.AddComponentParameter(4, "Size", "15");
+			builder.AddComponentParameter(5, "Visible", true);
+			builder.CloseComponent();
+			builder.CloseElement();
 		}
 		else if (_approvedBy?.Any() == true)
 		{
-			__builder.AddMarkupContent(6, "<span>Approved by</span> ");
-			__builder.OpenElement(7, "span");
-			__builder.AddContent(8, AppvoedByText);
-			__builder.CloseElement();
+			builder.AddMarkupContent(6, "<span>Approved by</span> ");
+			builder.OpenElement(7, "span");
+			builder.AddContent(8, ApprovedByText);
+			builder.CloseElement();
 		}
 		else
 		{
-			__builder.AddMarkupContent(9, "<span>Has not been approved yet.</span>");
+			builder.AddMarkupContent(9, "<span>Has not been approved yet.</span>");
 		}
-		__builder.CloseElement();
+		builder.CloseElement();
 	}
 }

@@ -6,6 +6,7 @@
  */
 using TELTATRO.DocumentApprover.UI.Components.Configuration;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Options;
@@ -22,26 +23,24 @@ public class DocumentTimelinePage : ComponentBase
 	[SupplyParameterFromQuery]
 	public Guid AggregateID { get; set; }
 
-	protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{
-		__builder.OpenComponent<PageTitle>(0);
-		__builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-			__builder2.AddContent(2, "Approval Timeline");
-		}));
-		__builder.CloseComponent();
+		builder.OpenComponent<PageTitle>(0);
+		builder.AddAttribute(1, "ChildContent", (RenderFragment)(titleBuilder => titleBuilder.AddContent(2, "Approval Timeline")));
+		builder.CloseComponent();
 		// A missing aggregateID leaves the Guid at its default Guid.Empty, so a usage hint is
 		// shown instead of a timeline.
 		if (AggregateID == Guid.Empty)
 		{
-			__builder.AddMarkupContent(3, "<div class=\"alert alert-info\">\n        Provide a document via <code>?aggregateID=&lt;guid&gt;</code> to view its approval timeline.\n    </div>");
+			builder.AddMarkupContent(3, "<div class=\"alert alert-info\">\n        Provide a document via <code>?aggregateID=&lt;guid&gt;</code> to view its approval timeline.\n    </div>");
 		}
 		else
 		{
-			__builder.OpenComponent<DocumentApproverEventsTimeline>(4);
-			__builder.AddComponentParameter(5, "DocumentReferenceAggregateID", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Guid>(AggregateID));
+			builder.OpenComponent<DocumentApproverEventsTimeline>(4);
+			builder.AddComponentParameter(5, "DocumentReferenceAggregateID", AggregateID);
 			// Every timeline shown here uses the single tenant code from the configured options.
-			__builder.AddComponentParameter(6, "TenantCode", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(BlickOptions.Value.TenantCode));
-			__builder.CloseComponent();
+			builder.AddComponentParameter(6, "TenantCode", BlickOptions.Value.TenantCode);
+			builder.CloseComponent();
 		}
 	}
 }

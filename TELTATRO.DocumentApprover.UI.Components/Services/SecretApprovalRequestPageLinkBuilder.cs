@@ -70,10 +70,10 @@ internal sealed class SecretApprovalRequestPageLinkBuilder : ISecretApprovalRequ
 		return queryParams.Contains(_documentReferenceParameterName) && queryParams.Contains(_hashedCustomerEmailParameterName) && queryParams.Contains(_requestHashParameterName);
 	}
 	private static string GetHashedCustomerEmailFromQuery (Dictionary<string, StringValues> query) {
-		return (string)query[_hashedCustomerEmailParameterName];
+		return query[_hashedCustomerEmailParameterName];
 	}
 	private static string GetHashFromQuery (Dictionary<string, StringValues> query) {
-		return (string)query[_requestHashParameterName];
+		return query[_requestHashParameterName];
 	}
 	public string GetHashedCustomerEmailFromLink (string secretApprovalRequestPageLink) {
 		var query = QueryHelpers.ParseQuery(new Uri(secretApprovalRequestPageLink).Query);
