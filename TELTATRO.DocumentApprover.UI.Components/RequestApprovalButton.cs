@@ -430,7 +430,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
 			{
 				// Called synchronously; the host must already have the customer data ready.
 				var customers = CustomersFunc.Invoke();
-				VaildateCustomersAndThrowIfInvalid(customers);
+				ValidateCustomersAndThrowIfInvalid(customers);
 				var canSendRequest = await TestIfReadyToSendRequest();
 				
 				if (canSendRequest)
@@ -465,7 +465,7 @@ namespace TELTATRO.DocumentApprover.UI.Components
 		/// and a non-blank ID and FriendlyID. The first failure throws and stops the send before
 		/// anything is stored.
 		/// </summary>
-		private void VaildateCustomersAndThrowIfInvalid(RequestApprovalCustomer[] customers)
+		private void ValidateCustomersAndThrowIfInvalid(RequestApprovalCustomer[] customers)
 		{
 			if (customers == null || customers.Length == 0)
 				throw new ArgumentNullException(nameof(customers));

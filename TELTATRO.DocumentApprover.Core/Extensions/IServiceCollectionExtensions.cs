@@ -8,7 +8,7 @@ namespace TELTATRO.DocumentApprover.Core.Extensions;
 internal static class IServiceCollectionExtensions
 {
 
-    public static void ThrowIfServiceNotRegestered<TService>(this IServiceCollection services)
+    public static void ThrowIfServiceNotRegistered<TService>(this IServiceCollection services)
     {
         // Only the service type is compared, so any lifetime or implementation satisfies the
         // check.

@@ -44,11 +44,11 @@ public static class ComponentDependenciesSetup
 	{
 		// These checks come before any registration, so the listed prerequisites must already be
 		// in the collection when this method is called.
-		services.ThrowIfServiceNotRegestered<IServiceBusPublisherFactory<Saga>>();
-		services.ThrowIfServiceNotRegestered<IEventStore>();
-		services.ThrowIfServiceNotRegestered<IMessageDispatcher>();
-		services.ThrowIfServiceNotRegestered<ISessionStorageService>();
-		services.ThrowIfServiceNotRegestered<IErrorLogger>();
+		services.ThrowIfServiceNotRegistered<IServiceBusPublisherFactory<Saga>>();
+		services.ThrowIfServiceNotRegistered<IEventStore>();
+		services.ThrowIfServiceNotRegistered<IMessageDispatcher>();
+		services.ThrowIfServiceNotRegistered<ISessionStorageService>();
+		services.ThrowIfServiceNotRegistered<IErrorLogger>();
 
 		// scan for command handlers from the assembly where aggregate is located - note, that this assembly should always contain only one aggregate and all its command handlers
 		// for even further scoping, you can use assemblies for different bounded contexts
@@ -94,10 +94,10 @@ public static class ComponentDependenciesSetup
 		, bool isDebugMode = false
 		, IRequestApprover? customRequestApprover = null)
 	{
-		services.ThrowIfServiceNotRegestered<IServiceBusPublisherFactory<Saga>>();
-		services.ThrowIfServiceNotRegestered<IEventStore>();
-		services.ThrowIfServiceNotRegestered<IMessageDispatcher>();
-		services.ThrowIfServiceNotRegestered<IErrorLogger>();
+		services.ThrowIfServiceNotRegistered<IServiceBusPublisherFactory<Saga>>();
+		services.ThrowIfServiceNotRegistered<IEventStore>();
+		services.ThrowIfServiceNotRegistered<IMessageDispatcher>();
+		services.ThrowIfServiceNotRegistered<IErrorLogger>();
 		
 		// scan for command handlers from the assembly where aggregate is located - note, that this assembly should always contain only one aggregate and all its command handlers
 		// for even further scoping, you can use assemblies for different bounded contexts
